@@ -292,6 +292,10 @@ namespace LorriMex.CSV
                     }
                     else
                     {
+                        // Nothing was read at all (an empty file, or only the header line), so
+                        // there is no row to report.
+                        if (columns.Count == 0 && sb.Length == 0 && lineCodeIndex == 0 && !enclosed)
+                            break;
                         //最後まで読み込みが終わっていたら値を出力して、行の終わりに強制する
                         emit = true;
                         // At end of stream c stays '\0', so nothing is appended. The pending value

@@ -88,6 +88,11 @@ namespace LorriMex.CSV.Tests
             Assert.True(result);
             Assert.Equal(new[] { "h1", "h2", "h3" }, reader.HeaderValues);
             Assert.Equal(new[] { new[] { "1", "", "3" }, new[] { "4", "5", "6" } }, rows);
+
+            // A file with only the header line, or with nothing at all, has no rows.
+            Assert.Empty(ReadAll(new CSVReader(Write("h1,h2\n"), Encoding.UTF8, ',', "\n"), out result));
+            Assert.True(result);
+            Assert.Empty(ReadAll(new CSVReader(Write(""), Encoding.UTF8, ',', "\n"), out result));
         }
 
         [Fact]

@@ -158,8 +158,8 @@ namespace LorriMex.CSV
                 throw new ArgumentNullException();
             }
 
-            RowCol textCol = new RowCol();
             RowCol csvCol = new RowCol();
+            RowCol textCol = new RowCol();
             String errorMessage = String.Empty;
             // Settings are copied into locals so the whole parse uses a single delimiter and line
             // code.
@@ -288,7 +288,7 @@ namespace LorriMex.CSV
 
                         //行の終わり？
                         if (c == lineCode[lineCode.Length - 1])
-                            csvCol.Row++;
+                            textCol.Row++;
                     }
                     else
                     {
@@ -309,7 +309,7 @@ namespace LorriMex.CSV
                     {
                         emit = false;
 
-                        csvCol.Col++;
+                        textCol.Col++;
                         // The '\0' end marker is never stored as part of a value.
                         if (c != '\0')
                             sb.Append(c);
@@ -323,7 +323,7 @@ namespace LorriMex.CSV
                         columns.Add(sb.ToString());
                         sb = new StringBuilder();
 
-                        textCol.Col = columns.Count;
+                        csvCol.Col = columns.Count;
                         enclosed = false;
                         read = false;
                         emit = false;
@@ -334,10 +334,10 @@ namespace LorriMex.CSV
                     if (lineCodeAppear)
                     {
                         //CSVの行数をインクリメント
-                        textCol.Row++;
+                        csvCol.Row++;
                         // A new error record is built for every row, so Error holds the details of
                         // the last row passed to the callback.
-                        _error = new CSVError(errorMessage, textCol, csvCol);
+                        _error = new CSVError(errorMessage, csvCol, textCol);
                         //外部から渡されたイベンの呼び出し
                         if (!readEvent(columns.ToArray(), 0 < errorMessage.Length, _error))
                         {
@@ -374,7 +374,7 @@ namespace LorriMex.CSV
                     }
                     //行の終わり
                     if (c == lineCode[lineCode.Length - 1])
-                        csvCol.Col = 0;
+                        textCol.Col = 0;
                 }
 
                 // ストリームを閉じる
